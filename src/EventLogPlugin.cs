@@ -370,7 +370,7 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog
         public int Query(string queryName, EventLogQuery query, object handler = null)
         {
             ValidationUtils.ThrowIfArgumentNull(query, nameof(query), "Missing event log query"); // usage error
-            if (handler != null && handler.GetType() != typeof(EventLogHandler))
+            if (handler != null && !(handler is EventLogHandler))
             {
                 throw new ArgumentException("\"handler\" must be derived from EventLogHandler", nameof(handler));
             }
@@ -925,7 +925,7 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog
                             // LastEventTime is where a first-time start resumes:
                             // QueryHighWaterMark copies it into HighWaterMark when the high water
                             // mark has never been set.
-                            cache.LastEventTime = cache.EventsToReport.OrderByDescending(x => x.DataObject.EventTime).First().DataObject.EventTime;
+                            cache.LastEventTime = cache.EventsToReport.OrderByDescending(x => x.DataObject.EventTime).FirstOrDefault()?.DataObject.EventTime ?? cache.LastEventTime;
                             cache.EventsToReport.Clear();
                         });
                         _eventLogDataUtility.SecureSavePluginCache();

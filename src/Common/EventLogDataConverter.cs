@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
+using System.Linq;
 
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 using Torritix.Genoa.Agent.Plugin.EventLog.EventData;
 
@@ -41,6 +43,55 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog.Common
             // Writing goes straight to the serializer, so each item's own attributes decide its
             // JSON key and shape.
             serializer.Serialize(writer, value);
+        }
+
+        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+        {
+            if (reader.TokenType == JsonToken.Null)
+            {
+                return null;
+            }
+
+            var wrappers = new List<EventLogDataWrapper>();
+            foreach (JObject item in JArray.Load(reader).Children<JObject>())
+            {
+                // The property name that the item holds picks its wrapper class, and the wrapper's
+                // own Data type reads the payload, so DataObject comes back typed.
+                string propertyName = properties.FirstOrDefault(name => item[name] != null);
+                EventLogDataWrapper wrapper = CreateWrapper(propertyName);
+                if (wrapper == null)
+                {
+                    continue;
+                }
+
+                wrapper.DataObject = (EventLogData)item[propertyName].ToObject(wrapper.DataObject.GetType(), serializer);
+                wrappers.Add(wrapper);
+            }
+
+            return wrappers;
+        }
+
+        private static EventLogDataWrapper CreateWrapper(string propertyName)
+        {
+            switch (propertyName)
+            {
+                case ApplicationCrashEvent.DataPropertyName:
+                    return new ApplicationCrashEvent();
+                case ApplicationHangEvent.DataPropertyName:
+                    return new ApplicationHangEvent();
+                case SystemCrashEvent.DataPropertyName:
+                    return new SystemCrashEvent();
+                case UnexpectedShutdownEvent.DataPropertyName:
+                    return new UnexpectedShutdownEvent();
+                case WiFiConnectEvent.DataPropertyName:
+                    return new WiFiConnectEvent();
+                case WindowsErrorReportEvent.DataPropertyName:
+                    return new WindowsErrorReportEvent();
+                case WirelessSecurityEvent.DataPropertyName:
+                    return new WirelessSecurityEvent();
+                default:
+                    return null;
+            }
         }
     }
 }

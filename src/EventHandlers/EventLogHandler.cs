@@ -61,7 +61,7 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog.EventHandlers
         }
 
         // Actually gets or creates EventLogQueries
-        public EventLogQuery GetSearchQuery(DateTime? highWaterMark, string filename = null)
+        public EventLogQuery GetSearchQuery(DateTime? highWaterMark = null, string filename = null)
         {
             // The Select goes inside a QueryList that holds one query, with Id 0.
             var eventLogQuery =
