@@ -54,7 +54,8 @@ namespace EventLogPlugin.Tests
         public string DataPath { get; }
         public AgentHost Agent { get; }
         public Torritix.Genoa.Agent.Plugin.EventLog.EventLogPlugin Plugin { get; }
-        public string Bodies => string.Join("\n", _telemetry.Bodies);
+        public string[] Received => _telemetry.Bodies.ToArray();
+        public string Bodies => string.Join("\n", Received);
         public string State => Plugin.GetAgentPluginInfo().PluginState;
 
         public PluginHost Start()
@@ -84,13 +85,13 @@ namespace EventLogPlugin.Tests
         }
 
         /// <summary>
-        /// Delivers the policy and waits until the plug-in has finished processing it.
+        /// Delivers the policy and waits until the plug-in logs that it has finished processing it.
         /// </summary>
-        public void Apply(string policy, long iteration = 1, bool force = false)
+        public void Apply(string policy, long iteration = 1, bool force = false, string until = "ProcessPluginPolicy - End")
         {
             int mark = Output.Mark;
             Plugin.OnSetPolicies(new PluginPolicy { Policy = policy, PolicyVersion = "2.1", PolicyIteration = iteration }, force);
-            Assert.True(Wait.Until(() => Output.Since(mark).Contains("ProcessPluginPolicy - End")));
+            Assert.True(Wait.Until(() => Output.Since(mark).Contains(until)));
         }
 
         public EventLogPluginData ReadCache() => new EventLogDataUtility(Agent, new ConsoleLog("TEST")).ReadPluginData(cache => cache);
