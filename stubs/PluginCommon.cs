@@ -193,8 +193,6 @@ namespace Torritix.Genoa.Agent.Plugin.Common.Interfaces
 
 namespace Torritix.Genoa.Agent.Plugin.Common.Policy
 {
-    using Torritix.Genoa.Agent.Plugin.Common.DataModels;
-
     public interface IReceivesPolicy
     {
         void OnSetPolicies(object newPolicies, bool forceApply);
