@@ -23,11 +23,17 @@ namespace System.Diagnostics.Eventing.Reader
             Path = path;
             PathType = pathType;
             Query = query;
+            Selects = EventLogService.Selects(this);
         }
 
         public string Path { get; }
         public PathType PathType { get; }
         public string Query { get; }
+
+        /// <summary>
+        /// The (path, XPath) pairs the query selects, parsed once for every record it is matched against.
+        /// </summary>
+        internal IReadOnlyList<(string Path, string XPath)> Selects { get; }
     }
 
     public class EventProperty
@@ -243,7 +249,7 @@ namespace System.Diagnostics.Eventing.Reader
         {
             XPathNavigator navigator = ToXml(record).CreateNavigator();
             double age = (DateTime.Now - record.TimeCreated.GetValueOrDefault()).TotalMilliseconds;
-            foreach ((string path, string xpath) in Selects(query))
+            foreach ((string path, string xpath) in query.Selects)
             {
                 if (query.PathType == PathType.LogName && !string.Equals(path, record.LogName, StringComparison.OrdinalIgnoreCase))
                 {
@@ -262,7 +268,7 @@ namespace System.Diagnostics.Eventing.Reader
             return false;
         }
 
-        private static IEnumerable<(string Path, string XPath)> Selects(EventLogQuery query)
+        internal static IReadOnlyList<(string Path, string XPath)> Selects(EventLogQuery query)
         {
             if (!query.Query.TrimStart().StartsWith("<QueryList", StringComparison.Ordinal))
             {
