@@ -60,10 +60,11 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog
         private int _analysisRangeMin = 5;
         /// <summary>
         /// Name and creation time of the last record that went through the static handler chain;
-        /// read by the duplicate check.
+        /// read by the duplicate check. Both are read and written together under _lastQueuedLock.
         /// </summary>
         private string _lastQueuedEventName;
         private DateTime _lastQueuedTimestamp;
+        private readonly object _lastQueuedLock = new object();
 
         private ILog _notificationLog => _logCtx();
 
@@ -83,7 +84,7 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog
             // rather than at the first event.
             if (logCtx() == null)
             {
-                throw new ArgumentException(nameof(logCtx), "The lambda returns null. It must return a valid Log object.");
+                throw new ArgumentException("The lambda returns null. It must return a valid Log object.", nameof(logCtx));
             }
 
             _logCtx = logCtx;
@@ -196,7 +197,7 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog
                 var eventRecord = EventLogUtility.ReadEvent(reader, cancellationToken);
                 while (eventRecord != null)
                 {
-                    EventLogDataWrapper eventLogData = ProcessEventLogData(_notificationLog, eventRecord, cancellationToken, handler);
+                    EventLogDataWrapper eventLogData = ProcessEventLogData(_notificationLog, eventRecord, cancellationToken, out _, handler);
 
                     if (eventLogData != null)
                     {
@@ -270,7 +271,15 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog
             _notificationHandler = handler;
             var eventLogWatcher = new EventLogWatcher(eventLogQuery);
             eventLogWatcher.EventRecordWritten += OnNewEventRecordWritten;
-            eventLogWatcher.Enabled = true;
+            try
+            {
+                eventLogWatcher.Enabled = true;
+            }
+            catch
+            {
+                eventLogWatcher.Dispose();
+                throw;
+            }
 
             lock (_eventLogWatcherList)
             {
@@ -293,7 +302,7 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog
                     return;
                 }
 
-                var eventLogData = ProcessEventLogData(_notificationLog, arg.EventRecord, TokenSource.Token, _notificationHandler);
+                var eventLogData = ProcessEventLogData(_notificationLog, arg.EventRecord, TokenSource.Token, out Task<bool> analysis, _notificationHandler);
                 if (eventLogData == null)
                 {
                     return;
@@ -303,8 +312,9 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog
                 {
                     try
                     {
-                        // A cancelled analysis is swallowed and the record is still raised below.
-                        await eventLogData.PerformFurtherAnalysis(TokenSource.Token);
+                        // The analysis ProcessEventLogData started is awaited, not run again. A
+                        // cancelled analysis is swallowed and the record is still raised below.
+                        await analysis;
                     }
                     catch (OperationCanceledException)
                     {
@@ -359,10 +369,11 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog
         /// Parses one record with the given handler or else the static chain. Returns null for
         /// duplicates and for records no handler accepts. The record is disposed before returning,
         /// so callers must not touch it afterwards. Any further-analysis task started here is
-        /// registered for Query to wait on.
+        /// registered for Query to wait on and handed back in analysisTask.
         /// </summary>
-        private EventLogDataWrapper ProcessEventLogData(ILog log, EventRecord eventRecord, CancellationToken externalToken, EventLogHandler handler = null)
+        private EventLogDataWrapper ProcessEventLogData(ILog log, EventRecord eventRecord, CancellationToken externalToken, out Task<bool> analysisTask, EventLogHandler handler = null)
         {
+            analysisTask = null;
             ValidationUtils.ThrowIfArgumentNull(log, nameof(log), "Missing log object");
             ValidationUtils.ThrowIfArgumentNull(eventRecord, nameof(eventRecord), "Missing event record object");
 
@@ -384,7 +395,12 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog
                 // The duplicate check runs before any handler and reads Properties[0] of every
                 // record. Example with a 5 minute window: the same name at 10:00 and 10:04 is
                 // skipped, but at 10:05 it is processed.
-                if (IsSameAsPreviousEvent(eventRecord, _lastQueuedEventName, _lastQueuedTimestamp, _analysisRangeMin))
+                bool isSameAsPrevious;
+                lock (_lastQueuedLock)
+                {
+                    isSameAsPrevious = IsSameAsPreviousEvent(eventRecord, _lastQueuedEventName, _lastQueuedTimestamp, _analysisRangeMin);
+                }
+                if (isSameAsPrevious)
                 {
                     log.Trace($"Event is the same as the last one within {_analysisRangeMin} min, not processing it.");
                     return null;
@@ -403,8 +419,11 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog
                     // Duplicate state is recorded before parsing and only on the static path. A
                     // record no handler accepts still becomes the new reference, and a supplied
                     // handler never updates it.
-                    _lastQueuedEventName = eventRecord.Properties[0].Value.ToString();
-                    _lastQueuedTimestamp = eventRecord.TimeCreated.GetValueOrDefault();
+                    lock (_lastQueuedLock)
+                    {
+                        _lastQueuedEventName = eventRecord.Properties[0].Value.ToString();
+                        _lastQueuedTimestamp = eventRecord.TimeCreated.GetValueOrDefault();
+                    }
 
                     // The first handler whose IsValid accepts the record wins, so order matters.
                     if (ApplicationCrashHandler.IsValid(eventRecord))
@@ -440,7 +459,7 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog
 
                 if (eventLogData != null && eventLogData.NeedsFurtherAnalysis)
                 {
-                    var pfaTask = eventLogData.PerformFurtherAnalysis(externalToken);
+                    var pfaTask = analysisTask = eventLogData.PerformFurtherAnalysis(externalToken);
                     if (pfaTask != null)
                     {
                         lock (_queryTasks)

@@ -491,21 +491,26 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog
         private void StartDepCheckTimer(uint intervalInMs)
         {
             StopDepCheckTimer();
-            _checkDepTimerStopEvent = new ManualResetEvent(false);
-            // This is a one-shot timer: dueTime 0 runs the first check right away, and each
-            // callback re-arms itself for one more interval. Checks therefore never overlap, even
-            // if one runs longer than the interval.
-            _checkDepTimer = new Timer(state =>
+            // The callback keeps its own timer and stop event, so a check still running after
+            // StopDepCheckTimer has cleared the fields (or a new timer has replaced them) ends on
+            // its own stop event.
+            ManualResetEvent stopEvent = _checkDepTimerStopEvent = new ManualResetEvent(false);
+            Timer timer = null;
+            // This is a one-shot timer: it is started with dueTime 0 once it is held, so the first
+            // check runs right away, and each callback re-arms itself for one more interval.
+            // Checks therefore never overlap, even if one runs longer than the interval.
+            timer = _checkDepTimer = new Timer(state =>
             {
                 CheckDependencies();
                 // Once the stop event is set, the callback does not re-arm, so a check that is
                 // already running finishes without scheduling another.
-                if (!_checkDepTimerStopEvent.WaitOne(0))
+                if (!stopEvent.WaitOne(0))
                 {
                     Log?.Trace($"Next dependency check will occur on/after {DateTime.Now.AddMilliseconds(intervalInMs)}.");
-                    _ = _checkDepTimer.Change(intervalInMs, Timeout.Infinite);
+                    _ = timer.Change(intervalInMs, Timeout.Infinite);
                 }
-            }, null, 0, Timeout.Infinite);
+            }, null, Timeout.Infinite, Timeout.Infinite);
+            _ = timer.Change(0, Timeout.Infinite);
         }
 
         private void StopDepCheckTimer()
@@ -517,11 +522,15 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog
 
             _ = _checkDepTimerStopEvent.Set();
             // Dispose with a wait handle signals when any running callback has finished. The wait
-            // is capped at one second so that stopping cannot hang on a slow event log read.
-            using (ManualResetEvent waiting = new ManualResetEvent(false))
+            // is capped at one second so that stopping cannot hang on a slow event log read. Both
+            // handles are released once no callback can use them; a callback still running keeps
+            // its stop event, and the timer signals the wait handle when that callback ends.
+            ManualResetEvent waiting = new ManualResetEvent(false);
+            _checkDepTimer.Dispose(notifyObject: waiting);
+            if (waiting.WaitOne(1000))
             {
-                _checkDepTimer.Dispose(notifyObject: waiting);
-                _ = waiting.WaitOne(1000);
+                waiting.Dispose();
+                _checkDepTimerStopEvent.Dispose();
             }
             _checkDepTimer = null;
             _checkDepTimerStopEvent = null;
@@ -915,18 +924,21 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog
                                                                             ref postdata);
 
                     // Only an HTTP 200 counts as delivered. In that case LastEventTime advances to
-                    // the newest reported event time and the pending list is cleared. Any other
-                    // status, or a null response, returns false, and the queue keeps the records
-                    // for another attempt.
+                    // the newest event time of this batch, and this batch's events leave the
+                    // pending list. Any other status, or a null response, returns false, and the
+                    // queue keeps the records for another attempt.
                     if (response != null && response.StatusCode == System.Net.HttpStatusCode.OK)
                     {
+                        // Events are matched by their JSON, so records read back from disk match too.
+                        var delivered = new HashSet<string>(aggregatedPayload.Payload.Select(x => JsonConvert.SerializeObject(x)));
                         _eventLogDataUtility.UpdatePluginData((cache) =>
                         {
                             // LastEventTime is where a first-time start resumes:
                             // QueryHighWaterMark copies it into HighWaterMark when the high water
                             // mark has never been set.
-                            cache.LastEventTime = cache.EventsToReport.OrderByDescending(x => x.DataObject.EventTime).FirstOrDefault()?.DataObject.EventTime ?? cache.LastEventTime;
-                            cache.EventsToReport.Clear();
+                            var reported = cache.EventsToReport.Where(x => delivered.Contains(JsonConvert.SerializeObject(x))).ToList();
+                            cache.LastEventTime = reported.OrderByDescending(x => x.DataObject.EventTime).FirstOrDefault()?.DataObject.EventTime ?? cache.LastEventTime;
+                            cache.EventsToReport.RemoveAll(reported.Contains);
                         });
                         _eventLogDataUtility.SecureSavePluginCache();
                         return true;

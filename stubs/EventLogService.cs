@@ -4,7 +4,6 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using System.Xml.XPath;
 
@@ -108,6 +107,7 @@ namespace System.Diagnostics.Eventing.Reader
 
         public EventLogReader(EventLogQuery query)
         {
+            EventLogService.Validate(query);
             IEnumerable<EventRecord> source = query.PathType == PathType.FilePath
                 ? EventLogService.ReadFile(query.Path)
                 : EventLogService.Snapshot();
@@ -140,6 +140,11 @@ namespace System.Diagnostics.Eventing.Reader
             get => _enabled;
             set
             {
+                if (value)
+                {
+                    EventLogService.Validate(Query);
+                }
+
                 _enabled = value;
                 EventLogService.Watch(this, value);
             }
@@ -257,8 +262,7 @@ namespace System.Diagnostics.Eventing.Reader
                 }
 
                 // timediff(@SystemTime) is the event's age in milliseconds.
-                string expression = Regex.Replace(xpath, @"([<>!])\s*=", "$1=")
-                    .Replace("timediff(@SystemTime)", age.ToString("F0", CultureInfo.InvariantCulture));
+                string expression = xpath.Replace("timediff(@SystemTime)", age.ToString("F0", CultureInfo.InvariantCulture));
                 if ((bool)navigator.Evaluate($"boolean({expression})"))
                 {
                     return true;
@@ -266,6 +270,25 @@ namespace System.Diagnostics.Eventing.Reader
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// As the service does when a reader opens or a watcher is enabled: a query whose XPath does
+        /// not parse is refused.
+        /// </summary>
+        internal static void Validate(EventLogQuery query)
+        {
+            foreach ((string _, string xpath) in query.Selects)
+            {
+                try
+                {
+                    XPathExpression.Compile($"boolean({xpath.Replace("timediff(@SystemTime)", "0")})");
+                }
+                catch (XPathException ex)
+                {
+                    throw new EventLogException("The specified query is invalid. " + ex.Message);
+                }
+            }
         }
 
         internal static IReadOnlyList<(string Path, string XPath)> Selects(EventLogQuery query)

@@ -112,6 +112,7 @@ namespace EventLogPlugin.Tests
             Assert.Equal("STATUS_STACK_BUFFER_OVERRUN", NtStatusCodes.GetErrorString(0xC0000409));
             Assert.Null(NtStatusCodes.GetErrorString(0xC0DEC0DE));
             Assert.Equal("IRQL_NOT_LESS_OR_EQUAL", BugCheckCodes.GetErrorString(0x0A));
+            Assert.Equal("PAGE_FAULT_IN_NONPAGED_AREA", BugCheckCodes.GetErrorString(0x50));
             Assert.Null(BugCheckCodes.GetErrorString(0));
         }
 
@@ -125,7 +126,7 @@ namespace EventLogPlugin.Tests
         }
 
         private static TimeSpan Window(string query) =>
-            TimeSpan.FromMilliseconds(double.Parse(Regex.Match(query, @"timediff\(@SystemTime\) &lt; = ([\d.]+)").Groups[1].Value));
+            TimeSpan.FromMilliseconds(double.Parse(Regex.Match(query, @"timediff\(@SystemTime\) &lt;= ([\d.]+)").Groups[1].Value));
 
         private static string[] Crash(string app) =>
             new[] { app, "1.0", "0", "app.dll", "1.0", "0", "c0000005", "1a2b", "0", "0", "" };

@@ -146,6 +146,7 @@ namespace EventLogPlugin.Tests
         {
             var old = WiFi(11005, "desc", Guid.NewGuid().ToString(), "0x3", "HomeNet").Dated(DateTime.Now.AddSeconds(-61));
             Assert.Null(new WirelessSecurityHandler().ParseEvent(old));
+            Assert.Null(new WirelessSecurityHandler().ParseEvent(WiFi(11005, "desc", Guid.NewGuid().ToString(), "0x3")));
 
             WirelessSecurityHandler.DeviceManager = null;
             Assert.Null(new WirelessSecurityHandler().ParseEvent(WiFi(11005, "desc", Guid.NewGuid().ToString(), "0x3", "HomeNet")));
@@ -159,6 +160,7 @@ namespace EventLogPlugin.Tests
 
             Assert.Null(new NetworkProfileHandler().ParseEvent(Records.NetworkProfile("1")));
             new NetworkProfileHandler().ParseEvent(Records.NetworkProfile("0"));
+            Assert.Null(new NetworkProfileHandler().ParseEvent(Records.Make(10000, "Microsoft-Windows-NetworkProfile", "Microsoft-Windows-NetworkProfile/Operational", "Net", "desc", "{guid}", "1", "1")));
             Assert.Equal(1, systemInfo.Queries);
 
             NetworkProfileHandler.SystemInfoMgr = null;
@@ -201,7 +203,7 @@ namespace EventLogPlugin.Tests
             }
 
             Assert.DoesNotContain("timediff", live);
-            Assert.InRange(double.Parse(Regex.Match(since, @"timediff\(@SystemTime\) &lt; = ([\d.]+)").Groups[1].Value), 60000, 65000);
+            Assert.InRange(double.Parse(Regex.Match(since, @"timediff\(@SystemTime\) &lt;= ([\d.]+)").Groups[1].Value), 60000, 65000);
             Assert.Contains("file:///tmp/events.xml", handler.GetSearchString(null, "/tmp/events.xml"));
         }
 

@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics.Eventing.Reader;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Torritix.Client.Framework.Interfaces.AgentEvents;
 using Torritix.Genoa.Agent;
 using Torritix.Genoa.Agent.Interfaces;
@@ -65,8 +67,17 @@ namespace EventLogPlugin.Tests
             string app = $"catchup-{Guid.NewGuid():N}.exe";
             EventLogService.Write(Records.AppCrash(app));
             using var host = new PluginHost().Start();
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
 
-            host.Apply(PluginHost.Policy());
+            try
+            {
+                host.Apply(PluginHost.Policy());
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             Assert.True(Wait.Until(() => host.Bodies.Contains(app)));
             Assert.True(Wait.Until(() => host.ReadCache().EventsToReport.Count == 0));
@@ -81,9 +92,14 @@ namespace EventLogPlugin.Tests
             string app = $"live-{Guid.NewGuid():N}.exe";
 
             EventLogService.Write(Records.AppHang(app));
+            string dump = Path.Combine(host.DataPath, "MEMORY.DMP");
+            File.WriteAllText(dump, "PAGEDU64");
+            int mark = Output.Mark;
+            EventLogService.Write(Records.Make(1001, "Microsoft-Windows-WER-SystemErrorReporting", "System", "0x0000009f (0x3, 0x0, 0x0, 0x0)", dump, "report"));
 
-            Assert.True(Wait.Until(() => host.Bodies.Contains(app)));
+            Assert.True(Wait.Until(() => host.Bodies.Contains(app) && host.Bodies.Contains(dump)));
             Assert.Contains("AppHangEvent", host.Bodies);
+            Assert.Single(Output.Since(mark).Split('\n'), line => line.Contains($"{dump}: crash dump PAGEDU64"));
         }
 
         [Fact]
@@ -161,6 +177,24 @@ namespace EventLogPlugin.Tests
         }
 
         [Fact]
+        public void DependencyCheck_StopDuringALongCheckLetsItEndWithoutRearming()
+        {
+            using var host = new PluginHost().Start();
+            var slow = new SlowValue();
+            EventLogService.Write(new EventRecord { Id = 7, ProviderName = "slow", LogName = "System", Level = 2, Properties = { new EventProperty(slow) } });
+            slow.Armed = 1;
+            int mark = Output.Mark;
+            host.Apply(PluginHost.Policy(categories: false));
+            Assert.True(Wait.Until(() => slow.Armed == 0));
+
+            host.Agent.Stop();
+
+            Assert.True(Wait.Until(() => slow.Done));
+            Thread.Sleep(500);
+            Assert.Single(Output.Since(mark).Split("Next dependency check"));
+        }
+
+        [Fact]
         public void Stop_StopsWatchersSavesCacheAndRaisesStopped()
         {
             using var host = new PluginHost().Start();
@@ -214,6 +248,27 @@ namespace EventLogPlugin.Tests
 
             Assert.True(Wait.Until(() => second.Bodies.Contains(after)));
             Assert.DoesNotContain(before, second.Bodies);
+        }
+
+        /// <summary>
+        /// A record value that, once armed, makes the next reader over the System log take three
+        /// seconds, as a slow event log read does.
+        /// </summary>
+        private sealed class SlowValue
+        {
+            public int Armed;
+            public volatile bool Done;
+
+            public override string ToString()
+            {
+                if (Interlocked.Exchange(ref Armed, 0) == 1)
+                {
+                    Thread.Sleep(3000);
+                    Done = true;
+                }
+
+                return "slow";
+            }
         }
 
         private static ApplicationCrashEvent Crash(string app) =>

@@ -3,6 +3,8 @@ using Torritix.Genoa.Agent.Plugin.Common.DataModels;
 using Torritix.Genoa.Agent.Plugin.Common.GenoaQueue;
 using Torritix.Genoa.Agent.Plugin.EventLog;
 using Torritix.Genoa.Agent.Plugin.EventLog.EventData;
+using Torritix.Genoa.Agent.Plugin.EventLog.EventHandlers;
+using System.Diagnostics.Eventing.Reader;
 using Xunit;
 
 namespace EventLogPlugin.Tests
@@ -98,6 +100,25 @@ namespace EventLogPlugin.Tests
             Assert.Contains("newer.exe", host.Received[0]);
             Assert.DoesNotContain("older.exe", host.Received[0]);
             Assert.Contains("older.exe", host.Received[1]);
+        }
+
+        [Fact]
+        public void Upload_EachDeliveredBatchLeavesOnlyItsOwnEventsPending()
+        {
+            using var host = new PluginHost().Start();
+            host.Apply(PluginHost.Policy(categories: false, threshold: 1, interval: 3), 1);
+            DateTime first = DateTime.Now.AddSeconds(5);
+            EventLogService.Write(Records.WindowsErrorReport("first-batch.exe").Dated(first));
+            EventLogService.Write(Records.WindowsErrorReport("second-batch.exe").Dated(first.AddSeconds(1)));
+            var handler = new WindowsErrorReportHandler();
+
+            Assert.Equal(2, host.Plugin.Query("Windows Error Report Events", handler.GetSearchQuery(DateTime.Now), handler));
+
+            Assert.True(Wait.Until(() => host.Received.Length == 1));
+            var sent = host.Received[0].Contains("first-batch.exe") ? first : first.AddSeconds(1);
+            Assert.True(Wait.Until(() => host.ReadCache().LastEventTime == sent, 2));
+            Assert.NotEqual(sent, Assert.Single(host.ReadCache().EventsToReport).DataObject.EventTime);
+            Assert.True(Wait.Until(() => host.Received.Length == 2 && host.ReadCache().EventsToReport.Count == 0));
         }
 
         [Fact]

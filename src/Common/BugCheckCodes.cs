@@ -187,12 +187,8 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog.Common
                     return "PFN_LIST_CORRUPT";
                 case 0x0000004F:
                     return "NDIS_INTERNAL_ERROR";
-                // This label has 0x1 in its top hex digit. An input of 0x00000050 has no case of
-                // its own and returns null. Only 0x10000050 yields this name.
-                case 0x10000050:
+                case 0x00000050:
                     return "PAGE_FAULT_IN_NONPAGED_AREA";
-                // The lookup resumes at 0x51 after the flagged 0x50 entry above, so every value
-                // from 0x01 to 0x4F and from 0x51 onward here has a case.
                 case 0x00000051:
                     return "REGISTRY_ERROR";
                 case 0x00000052:

@@ -45,7 +45,7 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog.EventHandlers
                                                    "      and" +
                                                    $"      Provider[@Name=\"{ProviderName}\"]" +
                                                    "      and" +
-                                                   "       TimeCreated[timediff(@SystemTime) &lt; = {1}]" +
+                                                   "       TimeCreated[timediff(@SystemTime) &lt;= {1}]" +
                                                    "    ]" +
                                                    "  ]" +
                                                    "</Select>";
@@ -84,7 +84,7 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog.EventHandlers
             // ms, so only events from the last 90 seconds match. The mark is expected in local
             // time.
             var timeSinceHighWaterMark = DateTime.Now - highWaterMark;
-            return string.Format(HighWaterMarkSelectString, GetLocation(filename),
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, HighWaterMarkSelectString, GetLocation(filename),
                 timeSinceHighWaterMark.Value.TotalMilliseconds);
         }
 

@@ -18,7 +18,7 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog.EventHandlers
         
         public override bool IsValid(EventRecord eventRecord)
         {
-            return base.IsValid(eventRecord) && eventRecord.Properties.Count >= 5;
+            return base.IsValid(eventRecord) && eventRecord.Properties.Count >= 6;
         }
 
         public override EventLogDataWrapper ParseEvent(EventRecord eventRecord)

@@ -22,7 +22,7 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog.EventHandlers
         /// later. The extra EventData filter limits the query to APPCRASH reports.
         /// </summary>
         protected override string SelectString => $"<Select Path=\"{{0}}\">  *[System    [     EventID={EventId}      and      Provider[@Name=\"{ProviderName}\"]    ]  ]  and   *[EventData   [Data =\"APPCRASH\"]  ]</Select>";
-        protected override string HighWaterMarkSelectString => $"<Select Path=\"{{0}}\">  *[System    [     EventID={EventId}      and      Provider[@Name=\"{ProviderName}\"]      and       TimeCreated[timediff(@SystemTime) &lt; = {{1}}]    ]  ]  and   *[EventData   [Data =\"APPCRASH\"]  ]</Select>";
+        protected override string HighWaterMarkSelectString => $"<Select Path=\"{{0}}\">  *[System    [     EventID={EventId}      and      Provider[@Name=\"{ProviderName}\"]      and       TimeCreated[timediff(@SystemTime) &lt;= {{1}}]    ]  ]  and   *[EventData   [Data =\"APPCRASH\"]  ]</Select>";
 
         public override bool IsValid(EventRecord eventRecord)
         {

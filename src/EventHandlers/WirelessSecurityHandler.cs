@@ -31,7 +31,7 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog.EventHandlers
 
         public override bool IsValid(EventRecord eventRecord)
         {
-            return base.IsValid(eventRecord) && eventRecord.Properties.Count > 2;
+            return base.IsValid(eventRecord) && eventRecord.Properties.Count > 3;
         }
 
         public override EventLogDataWrapper ParseEvent(EventRecord eventRecord)
