@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Diagnostics.Eventing.Reader;
 using System.Linq;
 using System.Threading;
@@ -8,8 +7,6 @@ using System.Threading.Tasks;
 using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.Helper;
 using Torritix.Genoa.Agent.Plugin.Common.GenoaQueue;
-using Torritix.Genoa.Agent.Plugin.Common.Utilities;
-using Torritix.Genoa.Agent.Plugin.EventLog.Common;
 using Torritix.Genoa.Agent.Plugin.EventLog.EventData;
 using Torritix.Genoa.Agent.Plugin.EventLog.EventHandlers;
 using Torritix.Genoa.Agent.Plugin.Common.Policy.EventLog;

@@ -1,8 +1,3 @@
-using DCF.Common;
-using Torritix.Genoa.Agent.Plugin.Common;
-
-using Torritix.Genoa.Agent.Interfaces;
-
 namespace Torritix.Genoa.Agent.Plugin.EventLog
 {
     public class EventLogDependencies

@@ -1,4 +1,3 @@
-using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.Common.Annotations;
 using Torritix.Client.Framework.Helper;
 using Torritix.Client.Framework.Interfaces;
@@ -10,7 +9,6 @@ using Torritix.Genoa.Agent.Plugin.Common.GenoaRestProvider;
 using Torritix.Genoa.Agent.Plugin.Common.Interfaces;
 using Torritix.Genoa.Agent.Plugin.Common.Policy;
 using Torritix.Genoa.Agent.Plugin.Common.Policy.EventLog;
-using Torritix.Genoa.Agent.Plugin.Common.Utilities;
 using Torritix.Genoa.Agent.Plugin.EventLog.EventHandlers;
 using Torritix.Genoa.Agent.Plugin.EventLog.Utilities;
 using Torritix.Genoa.Agent.Interfaces;

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics.Eventing.Reader;
-using Torritix.Genoa.Agent.Plugin.EventLog.Common;
 using Torritix.Genoa.Agent.Plugin.EventLog.EventData;
 using Torritix.Client.Framework.Common;
 

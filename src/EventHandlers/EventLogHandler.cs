@@ -1,5 +1,4 @@
 using System;
-using DCF.Common;
 using Torritix.Genoa.Agent.Plugin.EventLog.EventData;
 using System.Diagnostics.Eventing.Reader;
 using Torritix.Client.Framework.Helper;

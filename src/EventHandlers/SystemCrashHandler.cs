@@ -1,8 +1,5 @@
 using System;
 using System.Diagnostics.Eventing.Reader;
-using DCF.Common;
-using Torritix.Client.Framework.Common;
-using Torritix.Genoa.Agent.Plugin.Common;
 using Torritix.Genoa.Agent.Plugin.EventLog.Common;
 using Torritix.Genoa.Agent.Plugin.EventLog.EventData;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics.Eventing.Reader;
-using DCF.Common;
 using Torritix.Client.Framework.Common;
 using Torritix.Genoa.Agent.Plugin.Common.Interfaces;
 using Torritix.Genoa.Agent.Plugin.EventLog.Common;

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics.Eventing.Reader;
-using DCF.Common;
 using Torritix.Genoa.Agent.Plugin.EventLog.EventData;
 
 namespace Torritix.Genoa.Agent.Plugin.EventLog.EventHandlers

@@ -3,7 +3,6 @@ using System.Diagnostics.Eventing.Reader;
 using DCF.Common;
 using Torritix.Client.Framework.Common;
 using Torritix.Genoa.Agent.Plugin.Common.Interfaces;
-using Torritix.Genoa.Agent.Plugin.Common.Utilities;
 using Torritix.Genoa.Agent.Plugin.EventLog.Common;
 using Torritix.Genoa.Agent.Plugin.EventLog.EventData;
 

@@ -1,6 +1,4 @@
 using Torritix.Genoa.Agent.Plugin.Common.Utilities;
-using Torritix.Genoa.Agent.Plugin.EventLog.Common;
-using Torritix.Genoa.Agent.Plugin.EventLog.EventData;
 using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.Interfaces;
 
