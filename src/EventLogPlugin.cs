@@ -115,7 +115,7 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog
 
                 _restProvider = new GenoaRestProvider(Agent, Log);
                 _eventLogDataUtility = new EventLogDataUtility(Agent, Log);
-                _notifier = new InventoryNotifier(Agent, GetAgentPluginInfo(), "{2d4da0c2-c664-473a-b38a-fca978e9d6ff}", () => Log);
+                _notifier = new InventoryNotifier(Agent, GetAgentPluginInfo(), PluginLookup.EventLog.Guid, () => Log);
 
                 _deviceManager = (IDeviceManager)Agent.FindPluginByType(typeof(IDeviceManager));
                 if (_deviceManager != null)
@@ -349,7 +349,7 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog
                     Log?.Error("OnSetPolicies - newPolicies is wrong type");
                 }
             }
-            catch (OperationCanceledException ex) when (ex.CancellationToken == ex.CancellationToken)
+            catch (OperationCanceledException)
             {
                 Log?.Debug("Canceled before processing received policy.");
             }
@@ -446,7 +446,7 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog
                     Log?.Debug("Skipping registration since the policy is not enabled");
                     return;
                 }
-                _eventLogCrawler.Register(eventLogQuery, (EventLogHandler)eventLogHandler);
+                _eventLogCrawler.Register(eventLogQuery, eventLogHandler);
             }
             catch (Exception e)
             {
@@ -943,7 +943,7 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog
                     }
 
                     //Once we used the original payload, null it out
-                    agentEventLogDataPost.DataList.ForEach(agentdata1 => agentdata1.EventData = null);
+                    agentEventLogDataPost.DataList.ForEach(agentData => agentData.EventData = null);
                     agentEventLogDataPost.DataList.Clear();
                     agentEventLogDataPost.DataList.TrimExcess();
                     agentEventLogDataPost.DataList = null;
@@ -959,16 +959,13 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog
 
         private bool QueryHighWaterMark()
         {
-            DateTime lastEventDateTime;
-
             try
             {
                 _eventLogDataUtility.UpdatePluginData((cache) =>
                 {
                     // This copies LastEventTime into HighWaterMark. If the read fails, the method
                     // returns false and HighWaterMark keeps its earlier value.
-                    lastEventDateTime = cache.LastEventTime;
-                    cache.HighWaterMark = lastEventDateTime;
+                    cache.HighWaterMark = cache.LastEventTime;
                 });
             }
             catch (Exception ex)
