@@ -456,12 +456,12 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog
 
                 if (eventLogData != null && eventLogData.NeedsFurtherAnalysis)
                 {
-                    var pfaTask = analysisTask = eventLogData.PerformFurtherAnalysis(externalToken);
-                    if (pfaTask != null)
+                    analysisTask = eventLogData.PerformFurtherAnalysis(externalToken);
+                    if (analysisTask != null)
                     {
                         lock (_queryTasks)
                         {
-                            _queryTasks.Add(pfaTask);
+                            _queryTasks.Add(analysisTask);
                         }
                     }
                 }

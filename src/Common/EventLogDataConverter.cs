@@ -16,12 +16,12 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog.Common
         /// </summary>
         private static readonly string[] properties =
         {
-            "AppCrashEvent",
-            "AppHangEvent",
-            "SysCrashEvent",
-            "UnexpectedShutdownEvent",
-            "WiFiConnect",
-            "WindowsErrorReportEvent",
+            ApplicationCrashEvent.DataPropertyName,
+            ApplicationHangEvent.DataPropertyName,
+            SystemCrashEvent.DataPropertyName,
+            UnexpectedShutdownEvent.DataPropertyName,
+            WiFiConnectEvent.DataPropertyName,
+            WindowsErrorReportEvent.DataPropertyName,
             WirelessSecurityEvent.DataPropertyName,
         };
 

@@ -34,7 +34,7 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog.EventHandlers
             {
                 return null;
             }
-            var appCrashEventLog = new ApplicationHangEvent
+            var appHangEventLog = new ApplicationHangEvent
                                     {
                                         Data = new ApplicationHangEvent.ApplicationHangEventData
                                               {
@@ -56,8 +56,8 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog.EventHandlers
                                     };
             // The offset is taken at the event's own time and stored as returned, e.g. UTC+2 gives
             // 120 and UTC-5 gives -300.
-            appCrashEventLog.Data.EventTimeBias = Convert.ToInt32(TimeZoneInfo.Local.GetUtcOffset(appCrashEventLog.Data.EventTime).TotalMinutes);
-          return appCrashEventLog;
+            appHangEventLog.Data.EventTimeBias = Convert.ToInt32(TimeZoneInfo.Local.GetUtcOffset(appHangEventLog.Data.EventTime).TotalMinutes);
+          return appHangEventLog;
         }
     }
 }

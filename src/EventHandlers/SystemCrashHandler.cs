@@ -47,11 +47,11 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog.EventHandlers
             // The BugcheckInfo string contains all the bugcheck
             // parameters in a single string. So we have to parse them out
             // That way we can add them dynamically to the json if there are any.
-            var SystemCrashProperties = new[] { ' ', ',', '(', ')' };
+            var bugcheckSeparators = new[] { ' ', ',', '(', ')' };
             // Each separator in a run produces an empty entry, so the code lands at index 0 and
             // the four parameters at indexes 2, 4, 6 and 8. Any other count leaves the bugcheck
             // fields unset.
-            var split = record.Data.BugcheckInfo.Split(SystemCrashProperties);
+            var split = record.Data.BugcheckInfo.Split(bugcheckSeparators);
 
             // There has to be exactly this many array items returned if we can correctly parse the string
             if (split.Length == 10)

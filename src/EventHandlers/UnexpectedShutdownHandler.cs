@@ -71,7 +71,7 @@ namespace Torritix.Genoa.Agent.Plugin.EventLog.EventHandlers
             // The same sign flip is used as in the other handlers: UTC+1 is stored as -60.
             record.Data.EventTimeBias *= -1; // Flip the sign to match windows convention
 
-            // From Boot App Status!!!!!!!!!!!
+            // From Boot App Status
             if (record.Data.BootAppStatus != 0)
             {
                 // Only a nonzero status gets a text description, so a zero status leaves the
